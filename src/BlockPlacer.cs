@@ -489,9 +489,9 @@ public class BlockPlacer : MonoBehaviour
             Door door = hitObject.GetComponent<Door>();
             if (door != null)
             {
-                // A door's collider can sit on a child object, so the parent's position is used as
-                // the key. The hit-point cell may belong to the other half of a two-cell door.
-                hitObject = door.transform.parent != null ? door.transform.parent.gameObject : hitObject;
+                // A door's slab collider spans two cells, so the hit-point cell may belong to its
+                // other half. The door block itself, which carries Door, gives the key.
+                hitObject = door.gameObject;
                 gridPosition = GetGridPosition(hitObject.transform.position);
             }
 

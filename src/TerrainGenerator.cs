@@ -835,7 +835,8 @@ public class TerrainGenerator : MonoBehaviour
 
     private bool IsGrassBlockAt(float x, float y, float z)
     {
-        return true;
+        Vector3 gridPos = GetGridPosition(new Vector3(x, y, z));
+        return blockTypeMap.ContainsKey(gridPos) && blockTypeMap[gridPos] == grassBlockPrefab;
     }
 
     /// <summary>
