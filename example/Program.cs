@@ -20,6 +20,21 @@ while ((line = Console.ReadLine()) != null)
     }
 
     string rest = string.Join(" ", words.Skip(1));
+    try
+    {
+        Run(words, rest);
+    }
+    catch (Exception e) when (e is FormatException || e is ArgumentException || e is IndexOutOfRangeException)
+    {
+        Console.WriteLine($"Cannot read the command: {line}");
+    }
+}
+
+// The number of frames at that word, one when it is left out.
+static int Count(string[] words, int index) => index < words.Length ? int.Parse(words[index]) : 1;
+
+static void Run(string[] words, string rest)
+{
     switch (words[0])
     {
         case "key":
@@ -63,10 +78,6 @@ while ((line = Console.ReadLine()) != null)
             Host.Frame();
             break;
         default:
-            Console.WriteLine($"Unknown command: {line}");
-            break;
+            throw new ArgumentException(words[0]);
     }
 }
-
-// The number of frames at that word, one when it is left out.
-static int Count(string[] words, int index) => index < words.Length ? int.Parse(words[index]) : 1;
