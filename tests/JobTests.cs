@@ -22,8 +22,7 @@ public class JobTests : SceneTest
 
         var npcs = Instances("NPC");
         Assert.Equal(5, npcs.Count);
-        Assert.All(npcs, npc => Assert.True(Physics.Raycast(new Ray(npc.transform.position + Vector3.up * 0.1f, Vector3.down), out RaycastHit hit, 0.2f)
-            && hit.collider.transform.IsChildOf(scene.terrain.transform)));
+        Assert.All(npcs, AssertStandsOnIsland);
 
         Vector3 player = scene.player.transform.position;
         Assert.Equal((0f, 0f), (player.x, player.z));
@@ -168,8 +167,7 @@ public class JobTests : SceneTest
     [Fact]
     public void DoorsGetASlabAreToldOfPlacingAndTurningAndCanBeRemoved()
     {
-        Press(KeyCode.Tab);
-        Object.FindObjectsOfType<Button>()[3].onClick.Invoke();
+        SelectDoor();
         Vector3 cell = PlaceOn(EdgeSand());
         GameObject door = Assert.Single(PlayerBlocks());
         Assert.Equal(new Vector3(1f, 2f, 0.1f), door.GetComponent<BoxCollider>().size);
@@ -210,11 +208,7 @@ public class JobTests : SceneTest
     [Fact]
     public void F5SavesSeedPlayerBlocksAndBrokenCells()
     {
-        Vector3 cell = PlaceOn(EdgeSand());
-        Press(KeyCode.R);
-        Look(cell + Vector3.back * 3f + Vector3.down, 0f);
-        Click(0);
-        Press(KeyCode.F5);
+        Vector3 cell = PlaceTurnBreakAndSave();
 
         using var save = JsonDocument.Parse(File.ReadAllText(Path.Combine(saveFolder, "skyisland_save.json")));
         JsonElement root = save.RootElement;
@@ -231,12 +225,8 @@ public class JobTests : SceneTest
     {
         GameObject sand = EdgeSand();
         string sandKey = sand.name + sand.transform.position;
-        Vector3 cell = PlaceOn(sand);
-        Press(KeyCode.R);
-        Look(cell + Vector3.back * 3f + Vector3.down, 0f);
-        Click(0);
+        Vector3 cell = PlaceTurnBreakAndSave();
         var saved = Layout();
-        Press(KeyCode.F5);
 
         scene.blockPlacer.ClearAllBlocks();
         scene.terrain.ForceGenerateTerrain(Seed + 1);

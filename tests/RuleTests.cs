@@ -1,6 +1,5 @@
 using System.Linq;
 using UnityEngine;
-using UnityEngine.UI;
 using Xunit;
 
 public class RuleTests : SceneTest
@@ -24,15 +23,13 @@ public class RuleTests : SceneTest
         Assert.All(before, npc => Assert.True(npc == null));
         var after = Instances("NPC");
         Assert.Equal(5, after.Count);
-        Assert.All(after, npc => Assert.True(Physics.Raycast(new Ray(npc.transform.position + Vector3.up * 0.1f, Vector3.down), out RaycastHit hit, 0.2f)));
+        Assert.All(after, AssertStandsOnIsland);
     }
 
     [Fact]
     public void AnOccupiedCellIsRefused()
     {
-        Host.Press(KeyCode.Tab);
-        Host.Frame();
-        Object.FindObjectsOfType<Button>()[3].onClick.Invoke();
+        SelectDoor();
         Vector3 cell = PlaceOn(EdgeSand());
 
         // Beside the door's thin slab the ray reaches the sand, and the cell in front is the door's.

@@ -2,7 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using TMPro;
 using UnityEngine;
+using UnityEngine.UI;
 using Xunit;
 
 // The engine's state is global, as the engine's own is: tests run one at a time.
@@ -96,6 +98,31 @@ public abstract class SceneTest : IDisposable
         Look(cell + Vector3.up * 2f, 90f);
         Click(1);
         return cell;
+    }
+
+    /// <summary>Places a stone block on the rim sand, turns it, breaks the sand under it from
+    /// beyond the rim and saves with F5; returns the block's cell.</summary>
+    protected Vector3 PlaceTurnBreakAndSave()
+    {
+        Vector3 cell = PlaceOn(EdgeSand());
+        Press(KeyCode.R);
+        Look(cell + Vector3.back * 3f + Vector3.down, 0f);
+        Click(0);
+        Press(KeyCode.F5);
+        return cell;
+    }
+
+    /// <summary>Opens the block panel and clicks its Door button.</summary>
+    protected static void SelectDoor()
+    {
+        Press(KeyCode.Tab);
+        UnityEngine.Object.FindObjectsOfType<Button>().Single(b => b.GetComponentInChildren<TextMeshProUGUI>().text == "Door").onClick.Invoke();
+    }
+
+    protected void AssertStandsOnIsland(GameObject npc)
+    {
+        Assert.True(Physics.Raycast(new Ray(npc.transform.position + Vector3.up * 0.1f, Vector3.down), out RaycastHit hit, 0.2f)
+            && hit.collider.transform.IsChildOf(scene.terrain.transform));
     }
 
     protected List<GameObject> PlayerBlocks()
