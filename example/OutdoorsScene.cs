@@ -25,12 +25,12 @@ public class OutdoorsScene
 
     /// <summary>
     /// Loads the scene on an empty engine and runs its first frame. A seed is set as the terrain's
-    /// custom seed, as the inspector would.
+    /// custom seed, as the inspector would; another scene name loads the same objects under it.
     /// </summary>
-    public static OutdoorsScene Load(int? seed = null)
+    public static OutdoorsScene Load(int? seed = null, string sceneName = "OutdoorsScene")
     {
         Host.Reset();
-        SceneManager.LoadScene("OutdoorsScene");
+        SceneManager.LoadScene(sceneName);
         var scene = new OutdoorsScene();
 
         foreach (string name in new[] { "GrassBlock", "DirtBlock", "RockBlock", "SandBlock", "TreeTrunk", "TreeLeaves", "GrassFoliage", "NPC" })

@@ -91,7 +91,7 @@ public class BlockPlacer : MonoBehaviour
         if (isInGameScene)
         {
             // Player blocks are grouped under one persistent root, created only in the outdoor
-            // scene. In any other scene it stays null, and PlaceFinalBlock dereferences it.
+            // scene. In any other scene it stays null, and placed blocks stay at the top level.
             playerBlocksParent = new GameObject("PlayerPlacedBlocks");
             // The root outlives scene loads. OnDestroy removes it only when the main menu is
             // active.
@@ -366,10 +366,12 @@ public class BlockPlacer : MonoBehaviour
     private IEnumerator ShootBlockToPosition(Vector3 targetPosition, Vector3 hitNormal)
     {
         isShootingBlock = true;
+        // The block fired is the one placed, even if the selection changes during the flight.
+        GameObject blockPrefab = currentBlockPrefab;
 
         // The projectile is only a visual. Its colliders are removed so the raycast and overlap
         // checks don't hit it, and it is destroyed before the real block is made.
-        currentShootingBlock = Instantiate(currentBlockPrefab);
+        currentShootingBlock = Instantiate(blockPrefab);
         currentShootingBlock.transform.localScale = Vector3.one * selectionDisplayScale;
 
         var colliders = currentShootingBlock.GetComponents<Collider>();
@@ -411,12 +413,12 @@ public class BlockPlacer : MonoBehaviour
 
         Destroy(currentShootingBlock);
 
-        PlaceFinalBlock(targetPosition, hitNormal);
+        PlaceFinalBlock(targetPosition, hitNormal, blockPrefab);
 
         isShootingBlock = false;
     }
 
-    private void PlaceFinalBlock(Vector3 position, Vector3 normal)
+    private void PlaceFinalBlock(Vector3 position, Vector3 normal, GameObject blockPrefab)
     {
         // Checked again because the cell could be filled while the projectile was in flight.
         if (placedBlocks.ContainsKey(position))
@@ -425,10 +427,13 @@ public class BlockPlacer : MonoBehaviour
             return;
         }
 
-        GameObject newBlock = Instantiate(currentBlockPrefab, position, Quaternion.identity);
+        GameObject newBlock = Instantiate(blockPrefab, position, Quaternion.identity);
         // Starts at zero scale so AnimateBlockSpawn can grow it to full size.
         newBlock.transform.localScale = Vector3.zero;
-        newBlock.transform.parent = playerBlocksParent.transform;
+        if (playerBlocksParent != null)
+        {
+            newBlock.transform.parent = playerBlocksParent.transform;
+        }
 
         Door door = newBlock.GetComponent<Door>();
         if (door != null)
@@ -458,7 +463,7 @@ public class BlockPlacer : MonoBehaviour
         placedBlocks.Add(position, new BlockInfo
         {
             gameObject = newBlock,
-            prefab = currentBlockPrefab,
+            prefab = blockPrefab,
             rotation = Quaternion.identity
         });
 

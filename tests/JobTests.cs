@@ -132,6 +132,12 @@ public class JobTests : SceneTest
         PlaceOn(Terrain().Single(go => go.transform.position == foliage.transform.position + Vector3.down && go.name != foliage.name));
         Assert.True(foliage == null);
         Assert.Equal(2, PlayerBlocks().Count);
+
+        // In another scene there is no root for the player's blocks: placing works all the same.
+        scene = OutdoorsScene.Load(Seed, "CaveScene");
+        Vector3 first = PlaceOn(EdgeSand());
+        Vector3 second = PlaceOn(Instances("StoneBlockPrefab").Single(b => b.transform.position == first));
+        Assert.Single(Instances("StoneBlockPrefab"), b => b.transform.position == second);
     }
 
     [Fact]

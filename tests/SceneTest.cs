@@ -17,7 +17,7 @@ using Xunit;
 public abstract class SceneTest : IDisposable
 {
     protected const int Seed = 7;
-    protected readonly OutdoorsScene scene;
+    protected OutdoorsScene scene;
     protected readonly StringWriter log = new StringWriter();
     protected readonly string saveFolder = Directory.CreateTempSubdirectory().FullName;
     private readonly TextWriter console = Console.Out;
