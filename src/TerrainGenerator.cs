@@ -131,7 +131,7 @@ public class TerrainGenerator : MonoBehaviour
         GenerateSkyIslandBlocks();
         
         // Add beaches
-        if (generateSandBorder)
+        if (generateSandBorder && sandBlockPrefab != null)
         {
             GenerateSandBorder();
         }
@@ -210,7 +210,7 @@ public class TerrainGenerator : MonoBehaviour
         GenerateSkyIslandBlocks();
         
         // Add beaches
-        if (generateSandBorder)
+        if (generateSandBorder && sandBlockPrefab != null)
         {
             GenerateSandBorder();
         }
@@ -244,15 +244,10 @@ public class TerrainGenerator : MonoBehaviour
         seed = newSeed;
         currentSeed = newSeed;
         randomGen = new System.Random(newSeed);
+        // GenerateTerrain notifies the NPCs and teleports the player itself.
         GenerateTerrain();
         
         Debug.Log($"Sky island generated with seed: {currentSeed} - {transform.childCount} children");
-        
-        // Notify NPCs that terrain is ready
-        NotifyNPCSpawning();
-        
-        // Teleport player to island after generation
-        TeleportPlayerToIsland();
     }
 
     private void InitializeMap()
@@ -553,10 +548,9 @@ public class TerrainGenerator : MonoBehaviour
     /// </summary>
     private void GenerateGrassFoliage()
     {
-        // With a custom seed the noise offset follows the seed, so the same seed gives the same
-        // foliage. Without one a fixed offset is used, so foliage placement does not vary between
-        // random seeds.
-        float offset = useCustomSeed ? seed * 0.1f : 400f;
+        // The noise offset follows the seed in use, custom or random, so the same seed gives the
+        // same foliage.
+        float offset = currentSeed * 0.1f;
         
         for (int x = 0; x < mapWidth; x++)
         {
@@ -699,9 +693,8 @@ public class TerrainGenerator : MonoBehaviour
 
     private void GenerateTrees()
     {
-        // The tree offset differs from the foliage and dirt offsets only without a custom seed.
-        // With a custom seed, trees and foliage read the same noise field.
-        float treeOffset = useCustomSeed ? seed * 0.1f : 300f;
+        // Trees and foliage read the same noise field, offset by the seed in use.
+        float treeOffset = currentSeed * 0.1f;
         
         for (int x = 0; x < mapWidth; x++)
         {
@@ -749,7 +742,8 @@ public class TerrainGenerator : MonoBehaviour
                 col.size = Vector3.one * gridSize;
             }
             trunkBlock.transform.parent = transform;
-            // Note: Trees are scenery, don't add to blockPositions (don't block player placement)
+            // Trunk cells go into blockPositions, so no leaf or foliage is placed inside a trunk.
+            blockPositions.Add(blockPosition);
         }
         
         // Leaves start at least one layer below the trunk top, so there is always at least one
@@ -794,9 +788,8 @@ public class TerrainGenerator : MonoBehaviour
                 Vector3 leafPosition = new Vector3(leafX, centerY, leafZ);
                 leafPosition = GetGridPosition(leafPosition);
                 
-                // The centre column is always placed, because it overlaps the trunk cell and the
-                // trunk is not in blockPositions.
-                if ((dx == 0 && dz == 0) || !blockPositions.Contains(leafPosition))
+                // Cells already taken, the trunk's among them, get no leaf.
+                if (!blockPositions.Contains(leafPosition))
                 {
                     GameObject leafBlock = Instantiate(treeLeavesPrefab, leafPosition, Quaternion.identity);
                     if (leafBlock.GetComponent<Collider>() == null)
@@ -892,7 +885,7 @@ public class TerrainGenerator : MonoBehaviour
     private bool IsDirtPatchAt(int x, int z)
     {
         // Patch noise uses the seed itself, not seed * 0.1 as the other noise does.
-        float offset = useCustomSeed ? seed : 200f;
+        float offset = currentSeed;
         
         float patchNoise = Mathf.PerlinNoise(
             x * dirtPatchNoiseScale + offset,
@@ -907,7 +900,7 @@ public class TerrainGenerator : MonoBehaviour
     {
         // This noise reads world positions, not grid indices, so moving centerPosition or
         // islandAltitude changes the caves.
-        float offset = useCustomSeed ? seed * 0.1f : 0f;
+        float offset = currentSeed * 0.1f;
         
         float caveNoise1 = Mathf.PerlinNoise(
             position.x * caveNoiseScale + offset,
@@ -936,7 +929,7 @@ public class TerrainGenerator : MonoBehaviour
         float[,] heightMap = new float[mapWidth, mapHeight];
         
         Vector2 center = new Vector2(mapWidth / 2f, mapHeight / 2f);
-        float offset = useCustomSeed ? seed * 0.1f : 100f;
+        float offset = currentSeed * 0.1f;
         
         for (int x = 0; x < mapWidth; x++)
         {
@@ -979,7 +972,7 @@ public class TerrainGenerator : MonoBehaviour
         float[,] bottomHeightMap = new float[mapWidth, mapHeight];
         
         Vector2 center = new Vector2(mapWidth / 2f, mapHeight / 2f);
-        float offset = useCustomSeed ? seed * 0.1f : 150f; // Different offset for variety
+        float offset = currentSeed * 0.1f;
         
         for (int x = 0; x < mapWidth; x++)
         {
@@ -1116,8 +1109,6 @@ public class TerrainGenerator : MonoBehaviour
                             
                             if (shouldInstantiate)
                             {
-                                // sandBlockPrefab is not checked by the prefab validation in
-                                // GenerateTerrain.
                                 GameObject sandBlock = Instantiate(sandBlockPrefab, blockPos, Quaternion.identity);
                                 
                                 // Ensure collider exists

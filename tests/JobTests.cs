@@ -27,6 +27,12 @@ public class JobTests : SceneTest
         Vector3 player = scene.player.transform.position;
         Assert.Equal((0f, 0f), (player.x, player.z));
         Assert.InRange(player.y, 23f, 28f);
+
+        // With no sand prefab the island is still generated in full, only without its beach.
+        OutdoorsScene.Set(scene.terrain, "sandBlockPrefab", null);
+        scene.terrain.GenerateTerrain();
+        Assert.DoesNotContain(Terrain(), go => go.name == "SandBlock(Clone)");
+        Assert.Contains(Terrain(), go => go.name == "GrassFoliage(Clone)");
     }
 
     [Fact]
@@ -244,6 +250,16 @@ public class JobTests : SceneTest
         GameObject block = Assert.Single(PlayerBlocks());
         Assert.Equal(cell, block.transform.position);
         Assert.Equal(90f, block.transform.rotation.eulerAngles.y, 3);
+
+        // An island from a random seed comes back the same as well.
+        scene.blockPlacer.ClearAllBlocks();
+        OutdoorsScene.Set(scene.terrain, "useCustomSeed", false);
+        scene.terrain.GenerateTerrain();
+        var randomIsland = Layout();
+        Press(KeyCode.F5);
+        scene.terrain.ForceGenerateTerrain(Seed);
+        Press(KeyCode.F9);
+        Assert.Equal(randomIsland, Layout());
     }
 
     [Fact]
