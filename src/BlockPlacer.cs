@@ -572,6 +572,14 @@ public class BlockPlacer : MonoBehaviour
             block.transform.rotation = Quaternion.Slerp(startRotation, targetRotation, curveT);
 
             yield return null;
+
+            // Stops if the block was removed while it turned, so its cell stays free and R works
+            // again.
+            if (block == null)
+            {
+                isRotatingBlock = false;
+                yield break;
+            }
         }
 
         block.transform.rotation = targetRotation;

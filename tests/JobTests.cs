@@ -174,6 +174,14 @@ public class JobTests : SceneTest
         Assert.Equal(90f, Assert.Single(scene.blockPlacer.GetAllPlacedBlocks()).rotation.ToQuaternion().eulerAngles.y, 3);
         Press(KeyCode.R);
         Assert.Equal(180f, Assert.Single(PlayerBlocks()).transform.rotation.eulerAngles.y, 3);
+
+        // A block removed while it turns leaves its cell free and R working.
+        Host.Press(KeyCode.R);
+        Host.Frame();
+        Click(0);
+        PlaceOn(EdgeSand());
+        Press(KeyCode.R);
+        Assert.Equal(90f, Assert.Single(PlayerBlocks()).transform.rotation.eulerAngles.y, 3);
     }
 
     [Fact]
