@@ -330,10 +330,8 @@ public class BlockPlacer : MonoBehaviour
     {
         if (blockPrefab == null) return "Unknown";
         
-        string name = blockPrefab.name;
         // Display name only. "StoneBlockPrefab" becomes "Stone". Saves use the full prefab name.
-        name = name.Replace("Prefab", "").Replace("Block", "").Trim();
-        return name;
+        return blockPrefab.name.Replace("Prefab", "").Replace("Block", "").Trim();
     }
 
     private void StartBlockShooting()
@@ -952,9 +950,8 @@ public class BlockPlacer : MonoBehaviour
         
         foreach (var block in brokenBlocksList)
         {
-            // Adds each cell to the set, so duplicate positions in the list collapse into one
-            // entry.
-            brokenBlocks.UnionWith(new List<Vector3> { block });
+            // A set, so duplicate positions in the list collapse into one entry.
+            brokenBlocks.Add(block);
         }
         
         Debug.Log($"[LOAD] Stored {brokenBlocks.Count} broken blocks");
@@ -994,9 +991,8 @@ public class BlockPlacer : MonoBehaviour
 
         if (selectButton != null)
         {
-            GameObject prefabRef = blockPrefab;
             selectButton.onClick.RemoveAllListeners();
-            selectButton.onClick.AddListener(() => SelectBlockByPrefab(prefabRef));
+            selectButton.onClick.AddListener(() => SelectBlockByPrefab(blockPrefab));
             
             var buttonText = selectButton.GetComponentInChildren<TextMeshProUGUI>();
             if (buttonText != null)

@@ -427,7 +427,7 @@ public class TerrainGenerator : MonoBehaviour
                             blockPos = GetGridPosition(blockPos);
                             blockPositions.Add(blockPos);
                             // The bottom peak is always rock, whatever the layer rules say.
-                            blockTypeMap[blockPos] = rockBlockPrefab; // Bottom peak is always rock
+                            blockTypeMap[blockPos] = rockBlockPrefab;
                         }
                     }
                 }
